@@ -80,10 +80,11 @@ namespace AI_PCB_EDA.Stubs
                 var answer = "";
                 if (req.Url.AbsolutePath == "/eda/event" && body.Contains("\"itemIdAllocate\""))
                 {
-                    answer = "{\"itemIdAllocate\":" + Interlocked.Increment(ref _nextId) + "}";
+                    answer = "{\"itemIdAllocate\":" + ++_nextId + "}";
                 }
-                Console.WriteLine(req.Url.AbsolutePath + " " + body);
-                Posted.Add(req.Url.AbsolutePath + " " + body);
+                var post = req.Url.AbsolutePath + " " + body;
+                Console.WriteLine(post);
+                Posted.Add(post);
                 var bytes = Encoding.UTF8.GetBytes(answer);
                 resp.OutputStream.Write(bytes, 0, bytes.Length);
                 resp.Close();
