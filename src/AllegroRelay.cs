@@ -80,27 +80,39 @@ namespace AI_PCB_EDA.AllegroRelay
                             catch { }
                         }
 
-                        try
+                        // A line the server can't take yet (no answer or a 5xx) is posted again
+                        // with the SSE loop's backoff; one it refuses is reported on stderr.
+                        for (int delay = 1000; ; delay = Math.Min(delay * 2, 30000))
                         {
-                            // Any line containing "command_id" is treated as a command result;
-                            // everything else is an event.
-                            var endpoint = line.Contains("\"command_id\"") ? "/eda/result" : "/eda/event";
-                            using (var resp = await _http.PostAsync(endpoint,
-                                new StringContent(line, Encoding.UTF8, "application/json")))
+                            HttpResponseMessage resp = null;
+                            try
                             {
-                                resp.EnsureSuccessStatusCode();
-
-                                // ID-allocation responses are forwarded directly to stdout.
-                                if (endpoint == "/eda/event" && line.Contains("\"itemIdAllocate\""))
+                                // Any line containing "command_id" is treated as a command result;
+                                // everything else is an event.
+                                var endpoint = line.Contains("\"command_id\"") ? "/eda/result" : "/eda/event";
+                                using (resp = await _http.PostAsync(endpoint,
+                                    new StringContent(line, Encoding.UTF8, "application/json")))
                                 {
-                                    var body = await resp.Content.ReadAsStringAsync();
-                                    if (!string.IsNullOrEmpty(body)) WriteOut(body);
+                                    resp.EnsureSuccessStatusCode();
+
+                                    // ID-allocation responses are forwarded directly to stdout.
+                                    if (endpoint == "/eda/event" && line.Contains("\"itemIdAllocate\""))
+                                    {
+                                        var body = await resp.Content.ReadAsStringAsync();
+                                        if (!string.IsNullOrEmpty(body)) WriteOut(body);
+                                    }
                                 }
+                                break;
                             }
-                        }
-                        catch
-                        {
-                            // Fail silently
+                            catch (Exception ex)
+                            {
+                                if (_stopped || (resp != null && (int)resp.StatusCode < 500))
+                                {
+                                    Console.Error.WriteLine("Not posted: " + ex.Message + " " + line);
+                                    break;
+                                }
+                                await Task.Delay(delay);
+                            }
                         }
                     }
                 }

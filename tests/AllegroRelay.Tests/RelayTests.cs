@@ -127,14 +127,15 @@ namespace AI_PCB_EDA.AllegroRelay.Tests
         }
 
         [Fact]
-        public void RelayWithoutServerDropsLinesAndConnectsLater()
+        public void RelayWithoutServerPostsLinesAndConnectsLater()
         {
             using (var relay = new Relay())
             {
-                relay.Send("{\"event\":\"lost\"}");
+                relay.Send("{\"command_id\":\"c0\",\"ok\":true}");
                 Thread.Sleep(2000);
                 using (var server = new RustServer(Url))
                 {
+                    Assert.Equal("/eda/result {\"command_id\":\"c0\",\"ok\":true}", Posted(server));
                     Assert.True(server.Connected.Wait(5000));
                     server.Send("{\"command_id\":\"c1\"}");
                     Assert.Equal("{\"command_id\":\"c1\"}", relay.Read());
