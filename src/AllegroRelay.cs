@@ -80,6 +80,10 @@ namespace AI_PCB_EDA.AllegroRelay
                             catch { }
                         }
 
+                        // Any line containing "command_id" is treated as a command result;
+                        // everything else is an event.
+                        var endpoint = line.Contains("\"command_id\"") ? "/eda/result" : "/eda/event";
+
                         // A line the server can't take yet (no answer or a 5xx) is posted again
                         // with the SSE loop's backoff; one it refuses is reported on stderr.
                         for (int delay = 1000; ; delay = Math.Min(delay * 2, 30000))
@@ -87,9 +91,6 @@ namespace AI_PCB_EDA.AllegroRelay
                             HttpResponseMessage resp = null;
                             try
                             {
-                                // Any line containing "command_id" is treated as a command result;
-                                // everything else is an event.
-                                var endpoint = line.Contains("\"command_id\"") ? "/eda/result" : "/eda/event";
                                 using (resp = await _http.PostAsync(endpoint,
                                     new StringContent(line, Encoding.UTF8, "application/json")))
                                 {
