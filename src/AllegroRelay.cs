@@ -20,7 +20,7 @@ namespace AI_PCB_EDA.AllegroRelay
         /// to stdout or temp files. Pipes and temp files always share this encoding.
         /// </summary>
         private static readonly Encoding PipeEnc =
-            Encoding.Default.CodePage == 65001 ? new UTF8Encoding(false) : Encoding.Default;
+            Encoding.Default.CodePage == Encoding.UTF8.CodePage ? new UTF8Encoding(false) : Encoding.Default;
         private readonly object _outLock = new object();
         private volatile bool _stopped;
         private StreamWriter _stdout;
